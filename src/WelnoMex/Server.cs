@@ -166,7 +166,7 @@ namespace OBBETIX.ScannerBridge
                     {
                         // /capture waits for a finger. timeout is in ms.
                         int timeout = 15000;
-                        string t; if (q.TryGetValue("timeout", out t)) int.TryParse(t, out timeout);
+                        string t; int v; if (q.TryGetValue("timeout", out t) && int.TryParse(t, out v)) timeout = v;
                         frame = _scanner.WaitForFrame(Math.Max(1000, Math.Min(timeout, 60000)), out w, out h, out code);
                     }
                     if (frame == null)

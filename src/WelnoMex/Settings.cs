@@ -25,7 +25,7 @@ namespace OBBETIX.ScannerBridge
                     if (i < 0) continue;
                     string key = line.Substring(0, i).Trim().ToLowerInvariant();
                     string val = line.Substring(i + 1).Trim();
-                    if      (key == "port")   int.TryParse(val, out Port);
+                    if      (key == "port")   { int p; if (int.TryParse(val, out p)) Port = p; }
                     else if (key == "allow")  AllowedOrigins.Add(val.TrimEnd('/').ToLowerInvariant());
                     else if (key == "portal") PortalUrl = val;
                 }

@@ -122,6 +122,19 @@ namespace OBBETIX.ScannerBridge.Tests
         }
 
         [Fact]
+        public void Capture_with_a_timeout_that_is_not_a_number_waits_the_default_until_cancelled()
+        {
+            Get("/open");
+            string r = null;
+            var capture = new Thread(delegate() { r = Get("/capture?timeout=abc"); });
+            capture.Start();
+            Assert.False(capture.Join(1500));
+            Assert.Equal("{\"ok\":true,\"bridge\":\"1.0.0\"}", Get("/cancel"));
+            Assert.True(capture.Join(2000));
+            Assert.Contains("\"error\":\"Cancelled\"", r);
+        }
+
+        [Fact]
         public void Unknown_command_is_a_404()
         {
             Assert.Equal("{\"ok\":false,\"bridge\":\"1.0.0\",\"code\":404,\"error\":\"Unknown command\"}", Get("/print"));

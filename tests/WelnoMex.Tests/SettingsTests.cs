@@ -29,5 +29,12 @@ namespace OBBETIX.ScannerBridge.Tests
             Load("#allow=https://a.example\n");
             Assert.Equal(new[] { Origin }, Settings.AllowedOrigins);
         }
+
+        [Fact]
+        public void Port_that_is_not_a_number_keeps_the_default()
+        {
+            Load("port=abc\n");
+            Assert.Equal(15896, Settings.Port);
+        }
     }
 }
