@@ -8,7 +8,7 @@ using ScanAPIHelper;
 namespace OBBETIX.ScannerBridge
 {
     /// <summary>
-    /// Wraps the FTScanAPI device. All access goes through one lock because the
+    /// Wraps the FTRScanAPI device. All access goes through one lock because the
     /// scanner only answers one command at a time.
     /// </summary>
     internal class Scanner : IDisposable
